@@ -59,11 +59,11 @@ internal sealed record Arguments(Uri ManifestUrl, string PublicKeyPath, string I
             values[args[index][2..]] = args[index + 1];
         }
         // The manifest must be an absolute https URL. Platform parses case-insensitively, but
-        // Unknown and All are rejected because an install targets one concrete platform.
+        // Unknown and Any are rejected because an install targets one concrete platform.
         if (!(values.TryGetValue("manifest", out var manifest) && Uri.TryCreate(manifest, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps
             && values.TryGetValue("public-key", out var key) && values.TryGetValue("install-root", out var root) && values.TryGetValue("state", out var state)
             && values.TryGetValue("platform", out var platformValue) && Enum.TryParse(platformValue, true, out Briritra.Next.Core.Patching.PatchPlatform platform)
-            && platform != Briritra.Next.Core.Patching.PatchPlatform.Unknown && platform != Briritra.Next.Core.Patching.PatchPlatform.All))
+            && platform != Briritra.Next.Core.Patching.PatchPlatform.Unknown && platform != Briritra.Next.Core.Patching.PatchPlatform.Any))
         { error = "필수 인수가 없거나 잘못되었습니다."; return false; }
         // Reached only when every required value was found and valid.
         options = new(uri, key, root, state, platform); return true;

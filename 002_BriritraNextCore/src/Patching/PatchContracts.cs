@@ -8,6 +8,14 @@ using System.Text.Json.Serialization;
 
 namespace Briritra.Next.Core.Patching;
 
+public sealed record PatchPackage(
+    string Path,
+    Uri Url,
+    string Sha256,
+    long Size,
+    PatchPlatform Platform,
+    PatchPackageKind Kind);
+
 public sealed record PatchManifest(
     int SchemaVersion,
     string ApplicationId,
